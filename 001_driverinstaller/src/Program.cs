@@ -12,7 +12,7 @@ namespace driver_installer
 
             // The setup file is located by swapping the executable name for the .inf name, so it
             // must sit beside the renamed-free executable.
-            string path = Process.GetCurrentProcess().MainModule.FileName;
+            string path = System.Reflection.Assembly.GetEntryAssembly().Location;
             path = path.Replace("driver_installer.exe", "mchpcdc.inf");
 
             Process proc = new Process();

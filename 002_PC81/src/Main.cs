@@ -365,8 +365,7 @@ namespace PC81
                     connected = false;
                     try
                     {
-                        pc81.DiscardInBuffer();
-                        pc81.DiscardOutBuffer();
+                        // Буферы порта пропавшего устройства не очистить: только закрыть
                         pc81.Dispose();
                         pc81.Close();
                     }
@@ -496,7 +495,7 @@ namespace PC81
                     Array.Copy(frame.field.dataCommand, 1, versionBoard, 0, versionBoard.Length);
                     if (frame.field.lenghtDataCommand > 4)
                     {
-                        versionFirmware = Encoding.UTF8.GetString(frame.field.dataCommand, 4, frame.field.lenghtDataCommand - 1);
+                        versionFirmware = Encoding.UTF8.GetString(frame.field.dataCommand, 4, frame.field.lenghtDataCommand - 5);
                     }
 
                     if ((frame.field.dataCommand[frame.field.lenghtDataCommand - 1] & 0x01) == 0x01)
@@ -2115,7 +2114,7 @@ namespace PC81
                 downloadIsOK = false;
                 spinnerWaitSaveFileNetwork();
                 fileName = Directory.GetCurrentDirectory() + "\\" + "latest_verison.txt";
-                wClient.DownloadFile("https://updates.example/upload/update_PC81/latest_version.txt", fileName);
+                wClient.DownloadFile(Settings.Default.UpdateServer + "latest_version.txt", fileName);
                 itsOk = true;
             }
             catch
@@ -2138,7 +2137,7 @@ namespace PC81
                         try
                         {                            
                             fileName = pathInsideFolder(Directory.GetCurrentDirectory(), latestVersion);
-                            wClient.DownloadFile("https://updates.example/upload/update_PC81/" + latestVersion, fileName);
+                            wClient.DownloadFile(Settings.Default.UpdateServer + latestVersion, fileName);
 
                             byte[] fileFw = File.ReadAllBytes(fileName);
                             File.Delete(fileName);
