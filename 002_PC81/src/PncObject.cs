@@ -40,7 +40,7 @@ namespace PC81
             crc32 crcGen = new crc32();
             Main.State_ValidFile_t State;
 
-            // The checksum covers the whole buffer, its trailing CRC included, and is compared
+            // The checksum covers the buffer but its trailing CRC, and is compared
             // with that trailing value. A mismatch sends the state machine to FAILURE before the
             // first byte is looked at. A file shorter than 4 bytes throws here.
             UInt32 crcReaded = crcGen.ComputeChecksum(filePnc);
@@ -253,9 +253,8 @@ namespace PC81
 
             // Подсчитываем контрольную сумму буфера
             crc32 crc32gen = new crc32();
-            // The CRC is computed while the last 4 bytes are still zero and is then written into
-            // them. The reader checks the whole file the same way, over a buffer that includes its
-            // trailing CRC.
+            // The CRC is computed over all but the last 4 bytes and is then written into them.
+            // The reader checks the whole file the same way, leaving its trailing CRC out.
             tempSection.crc = crc32gen.ComputeChecksumBytes(tempSection.signOutputSection);
 
             //Внедряем crc буфера
