@@ -197,6 +197,21 @@ namespace Tests
         }
 
         [Fact]
+        public void aboutShowsTheProgramsNameAndVersion()
+        {
+            Ui.click(pc.main, "toolStripMenuItemAbout");
+            About about = null;
+            Assert.True(Ui.waitFor(() => (about = Application.OpenForms.OfType<About>().FirstOrDefault()) != null, 10));
+            string text = Ui.run(() => string.Join(" ", about.Controls.OfType<Label>().Select(l => l.Text)));
+            // What Application.ProductName and ProductVersion give in PC81 itself
+            System.Reflection.Assembly program = typeof(Main).Assembly;
+            string name = ((System.Reflection.AssemblyProductAttribute)Attribute.GetCustomAttribute(program, typeof(System.Reflection.AssemblyProductAttribute))).Product;
+            string version = ((System.Reflection.AssemblyInformationalVersionAttribute)Attribute.GetCustomAttribute(program, typeof(System.Reflection.AssemblyInformationalVersionAttribute))).InformationalVersion;
+            Assert.Contains(name + ", версия " + version, text);
+            Ui.run(() => about.Close());
+        }
+
+        [Fact]
         public void savesTheDevicesCryptoToken()
         {
             string key = Path.Combine(pc.dir, "token.key");

@@ -81,7 +81,9 @@ namespace MetroFramework
 
             // Заголовок внутри окна, как у окна сообщения Metro
             Label caption = new Label() { Text = title, AutoSize = true, Location = new Point(20, 14), Font = new Font(Font.FontFamily, 16, FontStyle.Bold, GraphicsUnit.Pixel) };
-            Label text = new Label() { Text = message, AutoSize = true, MaximumSize = new Size(460, 0), Location = new Point(20, 44) };
+            // Текст переносится по ширине окна, высота по тексту
+            Label text = new Label() { Text = message, Location = new Point(20, 44) };
+            text.Size = new Size(460, TextRenderer.MeasureText(message, text.Font, new Size(460, 0), TextFormatFlags.WordBreak).Height);
             FlowLayoutPanel panel = new FlowLayoutPanel() { Dock = DockStyle.Bottom, Height = 44, FlowDirection = FlowDirection.RightToLeft, Padding = new Padding(10, 8, 10, 0) };
             Controls.Add(caption);
             Controls.Add(text);
@@ -105,7 +107,7 @@ namespace MetroFramework
                     ActiveControl = button;
                 }
             }
-            ClientSize = new Size(500, text.PreferredSize.Height + 64 + panel.Height);
+            ClientSize = new Size(500, text.Height + 64 + panel.Height);
         }
 
         private static string buttonText(DialogResult answer)
