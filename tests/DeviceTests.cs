@@ -44,6 +44,12 @@ namespace Tests
             }
         }
 
+        // SIGSTOP or SIGCONT to the stand-in: it stops answering, or answers again
+        public void signalDevice(string signal)
+        {
+            Process.Start("pkill", "-" + signal + " -f device.exe").WaitForExit();
+        }
+
         public void stopDevice()
         {
             Process.Start("kill", device.Id.ToString()).WaitForExit();
@@ -87,8 +93,9 @@ namespace Tests
     public class DeviceTests : IClassFixture<DeviceFixture>
     {
         private readonly DeviceFixture pc;
-        private static readonly byte[] firmware = Files.withCrc(16384, 3);
-        private static readonly byte[] logo = Files.withCrc(8192, 5);
+        // Neither a whole number of pages nor of blocks; the logo is a single page
+        private static readonly byte[] firmware = Files.withCrc(12000, 3);
+        private static readonly byte[] logo = Files.withCrc(512, 5);
         private static readonly byte[] font = Files.withCrc(16384, 7);
         private static readonly byte[] state = Files.withCrc(8192, 11);
         private static readonly byte[] palettes = Files.withCrc(500, 13);
@@ -219,6 +226,13 @@ namespace Tests
             Ui.choose(key);
             Assert.Contains("криптотокен успешно сохранен", Ui.answer(DialogResult.OK));
             Assert.Equal(File.ReadAllBytes(pc.flash + ".key"), File.ReadAllBytes(key));
+
+            // A device that does not answer: a notice, and no save dialog
+            pc.signalDevice("STOP");
+            Ui.click(pc.main, "toolStripMenuItemReqKey");
+            Assert.Contains("Подключите эхолот и повторите попытку", Ui.answer(DialogResult.OK));
+            pc.signalDevice("CONT");
+            Assert.True(pc.connected());
         }
 
         [Fact]

@@ -32,14 +32,14 @@ namespace Tests
             Assert.EndsWith("Driver has been installed\n", output);
             Assert.Equal(new[] { "usbser" }, Array.ConvertAll(Directory.GetFiles(store), Path.GetFileName));
 
-            // With the .inf taken away the installer fails and records nothing
+            // With the .inf taken away the installer fails, says so and records nothing
             string bare = Files.tempDir();
             foreach (string name in new[] { "driver_installer.exe", "System.Management.dll" })
             {
                 File.Copy(Path.Combine(Path.GetDirectoryName(program), name), Path.Combine(bare, name));
             }
             string emptyStore = Path.Combine(Files.tempDir(), "store");
-            install(Path.Combine(bare, "driver_installer.exe"), emptyStore);
+            Assert.EndsWith("Driver could not be installed\n", install(Path.Combine(bare, "driver_installer.exe"), emptyStore));
             Assert.False(Directory.Exists(emptyStore) && Directory.GetFiles(emptyStore).Length > 0);
         }
 

@@ -26,8 +26,15 @@ namespace driver_installer
             // Waiting keeps the completion message from printing before the installer finishes;
             // redirected output is never read.
             proc.WaitForExit(); // this is needed!
+            int exitCode = proc.ExitCode;
             proc.Dispose();
 
+            if (exitCode != 0)
+            {
+                Console.WriteLine("Driver could not be installed");
+                Environment.ExitCode = exitCode;
+                return;
+            }
             Console.WriteLine("Driver has been installed");
         }
 

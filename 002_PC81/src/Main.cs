@@ -126,7 +126,7 @@ namespace PC81
         public bool processSearchDevice = false;
         public byte deviceId = (byte)Device_ID.Неопределенный;
         public bool prevStateControlWrite = false;
-        public bool keyUpdate = false;
+        public volatile bool keyUpdate = false;
         public bool verisonPro = false;
         
         //validateFile
@@ -453,7 +453,8 @@ namespace PC81
             f.field.lenghtDataCommand = lenghtDataCommand;
             f.field.command = cmd;
             f.field.address = address;
-            Array.Copy(buf, indexSource, f.field.dataCommand, 0, (int)f.field.lenghtDataCommand);
+            // Неполная последняя страница дополняется нулями
+            Array.Copy(buf, indexSource, f.field.dataCommand, 0, Math.Min((int)f.field.lenghtDataCommand, buf.Length - indexSource));
             f.MakeByteArr();
             try
             {
@@ -540,7 +541,7 @@ namespace PC81
                     else if (isProcessWrite == true)
                     {
                         log.write("rpc", "fc_w");
-                        MetroFramework.MetroMessageBox.Show(this, "Команда записи не обработана", "Ошибка");                        
+                        Invoke(new Action(() => MetroFramework.MetroMessageBox.Show(this, "Команда записи не обработана", "Ошибка")));
                         counterCycles = REPLY_CMD_HALF_TIMEOUT + 1;
                         if (indexFilePnc >= CommandFrame.DATA_COMMAND_LENGHT)
                         {
@@ -566,7 +567,7 @@ namespace PC81
                     else if (isProcessRead == true)
                     {
                         log.write("rpc", "fc_r");
-                        MetroFramework.MetroMessageBox.Show(this, "Команда чтения не обработана", "Ошибка");
+                        Invoke(new Action(() => MetroFramework.MetroMessageBox.Show(this, "Команда чтения не обработана", "Ошибка")));
                         stateWriter = State_writer_t.WRITE_COMMAND_READ_PAGES;
                     }
                     break;
@@ -736,7 +737,13 @@ namespace PC81
                 {
                     break;
                 }
-                switch (stateWriter)
+                // Команда снимается до отправки: ответ на неё может задать следующую
+                State_writer_t command = stateWriter;
+                if (command != State_writer_t.WRITE_NONE)
+                {
+                    stateWriter = State_writer_t.WRITE_NONE;
+                }
+                switch (command)
                 {
                     case State_writer_t.WRITE_COMMAND_READ_PAGES:
                         log.write("tpc", "rc: " + numStartPageRead.ToString());
@@ -795,14 +802,13 @@ namespace PC81
                     case State_writer_t.WRITE_NONE:
                         break;
                 }
-                stateWriter = State_writer_t.WRITE_NONE;
             }
             sendCommandIsWork = false;
         }
 
         public void write(AddressMap adr, uint lenght, Stage_update mode)
         {
-            pagesWrite = lenght / 512;
+            pagesWrite = (lenght + 511) / 512;
             numStartPageWrite = ((uint)adr >= 512) ? (ushort)((uint)adr / 512) : (ushort)0;
             metroProgressBar.Maximum = (int)pagesWrite;
             metroProgressBar.Minimum = 0;
@@ -1089,7 +1095,7 @@ namespace PC81
 
         public void erase(AddressMap adr, uint lenght)
         {
-            blocksErase = lenght / 8192;
+            blocksErase = (lenght + 8191) / 8192;
             numStartblockErase = ((uint)adr >= 8192) ? (ushort)((uint)adr / 8192) : (ushort)0;
             metroProgressBar.Maximum = (int)blocksErase;
             metroProgressBar.Minimum = 0;
@@ -1114,7 +1120,8 @@ namespace PC81
 
             uint crc = crcService.ComputeChecksum(this.filePnc);
 
-            uint crcFile = BitConverter.ToUInt32(this.filePnc, this.filePnc.Length - 4);
+            // Файл короче своей CRC проверку не проходит
+            uint crcFile = (this.filePnc.Length >= 4) ? BitConverter.ToUInt32(this.filePnc, this.filePnc.Length - 4) : ~crc;
 
             state = (crcFile == crc) ? State_ValidFile_t.SOF : State_ValidFile_t.FAILURE;
             errorCode = (state != State_ValidFile_t.FAILURE) ? 0 : 0xFF;
@@ -1373,6 +1380,11 @@ namespace PC81
             {
                 log.write("tim", "o");
                 counterCycles++;
+                // Повтор записи: данные той же страницы
+                if (isProcessWrite && indexFilePnc >= CommandFrame.DATA_COMMAND_LENGHT)
+                {
+                    indexFilePnc -= CommandFrame.DATA_COMMAND_LENGHT;
+                }
                 switch (stage)
                 {
                     case Stage_update.EraseFw: stateWriter = State_writer_t.WRITE_COMMAND_ERASE_BLOCK; break;
@@ -2066,14 +2078,24 @@ namespace PC81
 
         public async void waitFoKeyUpdate()
         {
+            int timeout = 20;
             await Task.Run(() =>
             {
-                do
+                while (!keyUpdate)
                 {
-                                    
-                } while (!keyUpdate);
+                    Thread.Sleep(100);
+                    if (--timeout == 0)
+                    {
+                        break;
+                    }
+                }
             });
-            
+            if (!keyUpdate)
+            {
+                MetroFramework.MetroMessageBox.Show(this, "Подключите эхолот и повторите попытку", "Внимание");
+                return;
+            }
+
             SaveFileDialog saveFileDialog = new SaveFileDialog()
             {
                 FileName = "Криптотокен " + ((Device_ID)deviceId).ToString(),
@@ -2158,7 +2180,7 @@ namespace PC81
                             downloadIsOK = true;
                             if (connected == true && descriptorOk == true) 
                             {
-                                this.filePnc = File.ReadAllBytes(saveFileDialog.FileName);
+                                this.filePnc = fileFw;
                                 this.sections.Clear();
                                 checkAndUploadFw();
                             }                                                        
@@ -2175,6 +2197,7 @@ namespace PC81
                     }
                 }
             }
+            wClient.Dispose();
         }
 
         private static string pathInsideFolder(string baseFolder, string name)

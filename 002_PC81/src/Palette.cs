@@ -135,12 +135,12 @@ namespace PC81
             plt.reserve[1].reserve = rawPlt[indnum++];
 
             // Offset 68 is the first name byte. A zero there means no name. Otherwise all 30 bytes
-            // are decoded, so a shorter name keeps its trailing NUL characters in the string.
+            // are decoded and the zero padding after a shorter name is dropped.
             if (rawPlt[indnum] != 0)
             {
                 byte[] ar = new byte[30];
                 Array.Copy(rawPlt, indnum, ar, 0, ar.Length);
-                nameOfPalette = Encoding.UTF8.GetString(ar);
+                nameOfPalette = Encoding.UTF8.GetString(ar).TrimEnd('\0');
             }
             else
             {
@@ -295,12 +295,17 @@ namespace PC81
                 }
                 else
                 {
-                    // A longer name is cut to 28 bytes, then "." and a final zero are added. The
-                    // cut counts bytes, so it can split a multi-byte UTF-8 character.
+                    // A longer name is cut to at most 28 bytes, then "." and a final zero are
+                    // added. The cut steps back to the start of a UTF-8 character.
                     Byte[] dotBytes = Encoding.UTF8.GetBytes(".");
+                    int cut = nameOfPalette.Length - 1 - dotBytes.Length;
+                    while ((stringBytes[cut] & 0xC0) == 0x80)
+                    {
+                        cut--;
+                    }
 
-                    Array.Copy(stringBytes, 0, nameOfPalette, 0, nameOfPalette.Length - 1 - dotBytes.Length);
-                    Array.Copy(dotBytes, 0, nameOfPalette, nameOfPalette.Length - 1 - dotBytes.Length, dotBytes.Length);
+                    Array.Copy(stringBytes, 0, nameOfPalette, 0, cut);
+                    Array.Copy(dotBytes, 0, nameOfPalette, cut, dotBytes.Length);
                     nameOfPalette[nameOfPalette.Length - 1] = 0;
                 }
             }

@@ -146,11 +146,6 @@ namespace PC81
                 if (pnc.validFile)
                 {
                     load(pnc);
-                    // Имя из файла дополнено нулями до конца поля
-                    for (int i = 0; i < SLOTS; i++)
-                    {
-                        import(i, export(i), nameOf(i).TrimEnd('\0'), activeOf(i));
-                    }
                     showSlots();
                     return;
                 }

@@ -122,9 +122,8 @@ namespace PC81
             {
                 byte[] str = new byte[32];
                 Array.Copy(rawThm, i, str, 0, str.Length);
-                // All 32 bytes are decoded, so zero padding after the name stays in the string as
-                // NUL characters.
-                nameOfTheme = Encoding.UTF8.GetString(str);
+                // All 32 bytes are decoded and the zero padding after the name is dropped.
+                nameOfTheme = Encoding.UTF8.GetString(str).TrimEnd('\0');
             }
             else
                 nameOfTheme = "";
@@ -282,13 +281,18 @@ namespace PC81
                 }
                 else
                 {
-                    // Longer names become 28 bytes plus "." plus the terminator. Cyrillic letters
-                    // take 2 UTF-8 bytes each, so the 16-letter "Пользовательская" (32 bytes)
-                    // keeps its first 14 letters.
+                    // Longer names become at most 28 bytes plus "." plus the terminator. Cyrillic
+                    // letters take 2 UTF-8 bytes each, so the 16-letter "Пользовательская" (32
+                    // bytes) keeps its first 14 letters.
                     var end = Encoding.UTF8.GetBytes(".");
-                    // The cut is made by byte count, not by character.
-                    Array.Copy(str, buf, buf.Length - 1 - end.Length);
-                    Array.Copy(end, 0, buf, buf.Length - 1 - end.Length, end.Length);
+                    // The cut steps back to the start of a UTF-8 character.
+                    int cut = buf.Length - 1 - end.Length;
+                    while ((str[cut] & 0xC0) == 0x80)
+                    {
+                        cut--;
+                    }
+                    Array.Copy(str, buf, cut);
+                    Array.Copy(end, 0, buf, cut, end.Length);
                     buf[buf.Length - 1] = 0;
                 }
             }
