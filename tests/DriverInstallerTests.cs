@@ -7,7 +7,7 @@ namespace Tests
 {
     public class DriverInstallerTests
     {
-        private static readonly string program = Path.Combine(Files.root, "001_driverinstaller/bin/Debug/net48/driver_installer.exe");
+        private static readonly string program = Path.Combine(Files.root, "driver_installer/bin/Debug/net48/driver_installer.exe");
 
         // driver_installer started as the README says: the Windows stand-ins first on PATH
         private static string install(string exe, string store)
