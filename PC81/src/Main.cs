@@ -127,7 +127,7 @@ namespace PC81
         public byte deviceId = (byte)Device_ID.Неопределенный;
         public bool prevStateControlWrite = false;
         public volatile bool keyUpdate = false;
-        public bool verisonPro = false;
+        public bool versionPro = false;
         
         //validateFile
         public const int NOT_VALID = -1;
@@ -454,7 +454,7 @@ namespace PC81
             f.field.command = cmd;
             f.field.address = address;
             // Неполная последняя страница дополняется нулями
-            Array.Copy(buf, indexSource, f.field.dataCommand, 0, Math.Min((int)f.field.lenghtDataCommand, buf.Length - indexSource));
+            Array.Copy(buf, indexSource, f.field.dataCommand, 0, Math.Min(f.field.lenghtDataCommand, buf.Length - indexSource));
             f.MakeByteArr();
             try
             {
@@ -808,8 +808,8 @@ namespace PC81
 
         public void write(AddressMap adr, uint lenght, Stage_update mode)
         {
-            pagesWrite = (lenght + 511) / 512;
-            numStartPageWrite = ((uint)adr >= 512) ? (ushort)((uint)adr / 512) : (ushort)0;
+            pagesWrite = (lenght + CommandFrame.DATA_COMMAND_LENGHT - 1) / CommandFrame.DATA_COMMAND_LENGHT;
+            numStartPageWrite = ((uint)adr >= CommandFrame.DATA_COMMAND_LENGHT) ? (ushort)((uint)adr / CommandFrame.DATA_COMMAND_LENGHT) : (ushort)0;
             metroProgressBar.Maximum = (int)pagesWrite;
             metroProgressBar.Minimum = 0;
             metroProgressBar.Value = 0;
@@ -867,12 +867,12 @@ namespace PC81
                 case State_receiver_t.RECEIVE_LENGHT:
                     if (byteCounter == 1)
                     {
-                        frame.field.lenghtDataCommand |= (ushort)((ushort)buf << 8);
+                        frame.field.lenghtDataCommand |= (ushort)(buf << 8);
                         state = State_receiver_t.RECEIVE_COMMAND;
                     }
                     else
                     {
-                        frame.field.lenghtDataCommand = (ushort)buf;
+                        frame.field.lenghtDataCommand = buf;
                     }
                     byteCounter++;
                     break;
@@ -886,7 +886,7 @@ namespace PC81
                 case State_receiver_t.RECEIVE_ADDRESS:
                     if (byteCounter == 1)
                     {
-                        frame.field.address |= (ushort)((ushort)buf << 8);
+                        frame.field.address |= (ushort)(buf << 8);
                         byteCounter = 0;
                         if (frame.field.lenghtDataCommand != 0)
                         {
@@ -1046,10 +1046,6 @@ namespace PC81
                 {
                     
                     searchDevice();
-                }
-                else
-                {
-                    string g = pc81.PortName;
                 }
             }
             setStatusIndicator(pc81.IsOpen, descriptorOk);
@@ -1274,7 +1270,7 @@ namespace PC81
         private void checkAndUploadFw()
         {
             int res = validateFile();
-            if (res == 1)
+            if (res == VALID_FILE)
             {
                 updateFirmware(deviceMod);
             }
@@ -1418,8 +1414,8 @@ namespace PC81
             bool fontIsPresent = false;
             bool currentStateIsPresent = false;
             bool presentSections = false;
-            int firmwareSizeFile = 0;
-            DialogResult resLogo;
+            bool firmwareIsPresent = false;
+            DialogResult answer;
             bool prevFileValidate = false;
 
             foreach (KeyValuePair<SectionType, byte[]> item in this.sections)
@@ -1431,7 +1427,7 @@ namespace PC81
                         this.lenghtFw = item.Value.Length;
                         this.firmware = new byte[this.lenghtFw];
                         Array.Copy(item.Value, this.firmware, this.lenghtFw);
-                        firmwareSizeFile = 1;
+                        firmwareIsPresent = true;
                         break;
                     case SectionType.Profiles:
                     case SectionType.Palettes:
@@ -1458,7 +1454,7 @@ namespace PC81
             numStagesUpdate = 0;
             cntStagesUpdate = 1;
 
-            if (firmwareSizeFile == 1) numStagesUpdate += 3;
+            if (firmwareIsPresent)     numStagesUpdate += 3;
             if (logoIsPresent)         numStagesUpdate += 3;
             if (fontIsPresent)         numStagesUpdate += 3;
             if (currentStateIsPresent) numStagesUpdate += 3;
@@ -1475,7 +1471,7 @@ namespace PC81
                 switch (this.stage)
                 {
                     case Stage_update.EraseFw:
-                        if (firmwareSizeFile == 1)
+                        if (firmwareIsPresent)
                         {
                             erase(AddressMap.firmware, (uint)this.lenghtFw);
                             await Task.Run(() =>
@@ -1673,20 +1669,20 @@ namespace PC81
                         {
                             if (prevFileValidate)
                             {
-                                resLogo = MetroFramework.MetroMessageBox.Show(this, "Ресурс логотипа начального экрана не прошёл проверку целостности.\r\n",
-                                                                                    "Ошибка загрузки ресурса", MessageBoxButtons.AbortRetryIgnore, MessageBoxIcon.Question);
-                                if (resLogo == DialogResult.Abort)
+                                answer = MetroFramework.MetroMessageBox.Show(this, "Ресурс логотипа начального экрана не прошёл проверку целостности.\r\n",
+                                                                                   "Ошибка загрузки ресурса", MessageBoxButtons.AbortRetryIgnore, MessageBoxIcon.Question);
+                                if (answer == DialogResult.Abort)
                                 {
                                     this.stage = Stage_update.Exit;
                                     prevFileValidate = false;
                                 }
-                                else if (resLogo == DialogResult.Retry)
+                                else if (answer == DialogResult.Retry)
                                 {
                                     this.stage = Stage_update.EraseLogo;
                                     cntStagesUpdate -= 3;
                                     prevFileValidate = true;
                                 }
-                                else if (resLogo == DialogResult.Ignore)
+                                else if (answer == DialogResult.Ignore)
                                 {
                                     if (fontIsPresent)
                                     {
@@ -1736,10 +1732,10 @@ namespace PC81
                         stage = Stage_update.WriteFont;
                         break;
                     case Stage_update.WriteFont:
-                        int logoFont = this.sections[SectionType.Font].Length;
-                        this.resource = new byte[logoFont];
-                        Array.Copy(this.sections[SectionType.Font], 0, this.resource, 0, logoFont);
-                        write(AddressMap.font, (uint)logoFont, stage);
+                        int fontLenght = this.sections[SectionType.Font].Length;
+                        this.resource = new byte[fontLenght];
+                        Array.Copy(this.sections[SectionType.Font], 0, this.resource, 0, fontLenght);
+                        write(AddressMap.font, (uint)fontLenght, stage);
                         await Task.Run(() =>
                         {
                             while ((isProcessWrite == true) && (processRWEisComplete == false) && (connected == true))
@@ -1795,20 +1791,20 @@ namespace PC81
                         {
                             if (prevFileValidate)
                             {
-                                resLogo = MetroFramework.MetroMessageBox.Show(this, "Ресурс языковых пакетов не прошёл проверку целостности.\r\n", 
-                                                                                    "Ошибка загрузки ресурса", MessageBoxButtons.AbortRetryIgnore, MessageBoxIcon.Question);
-                                if (resLogo == DialogResult.Abort)
+                                answer = MetroFramework.MetroMessageBox.Show(this, "Ресурс языковых пакетов не прошёл проверку целостности.\r\n", 
+                                                                                   "Ошибка загрузки ресурса", MessageBoxButtons.AbortRetryIgnore, MessageBoxIcon.Question);
+                                if (answer == DialogResult.Abort)
                                 {
                                     this.stage = Stage_update.Exit;
                                     prevFileValidate = false;
                                 }
-                                else if (resLogo == DialogResult.Retry)
+                                else if (answer == DialogResult.Retry)
                                 {
                                     this.stage = Stage_update.EraseFont;
                                     cntStagesUpdate -= 3;
                                     prevFileValidate = true;
                                 }
-                                else if (resLogo == DialogResult.Ignore)
+                                else if (answer == DialogResult.Ignore)
                                 {
                                     if (currentStateIsPresent)
                                     {
@@ -1851,10 +1847,10 @@ namespace PC81
                         stage = Stage_update.WriteState;
                         break;
                     case Stage_update.WriteState:
-                        int logoCurrentState = this.sections[SectionType.CurrentState].Length;
-                        this.resource = new byte[logoCurrentState];
-                        Array.Copy(this.sections[SectionType.CurrentState], 0, this.resource, 0, logoCurrentState);
-                        write(AddressMap.currentState, (uint)logoCurrentState, stage);
+                        int currentStateLenght = this.sections[SectionType.CurrentState].Length;
+                        this.resource = new byte[currentStateLenght];
+                        Array.Copy(this.sections[SectionType.CurrentState], 0, this.resource, 0, currentStateLenght);
+                        write(AddressMap.currentState, (uint)currentStateLenght, stage);
                         await Task.Run(() =>
                         {
                             while ((isProcessWrite == true) && (processRWEisComplete == false) && (connected == true))
@@ -1903,20 +1899,20 @@ namespace PC81
                         {
                             if (prevFileValidate)
                             {
-                                resLogo = MetroFramework.MetroMessageBox.Show(this, "Ресурс значений настроек по-умолчанию не прошёл проверку целостности.\r\n",
-                                                                                    "Ошибка загрузки ресурса", MessageBoxButtons.AbortRetryIgnore, MessageBoxIcon.Question);
-                                if (resLogo == DialogResult.Abort)
+                                answer = MetroFramework.MetroMessageBox.Show(this, "Ресурс значений настроек по-умолчанию не прошёл проверку целостности.\r\n",
+                                                                                   "Ошибка загрузки ресурса", MessageBoxButtons.AbortRetryIgnore, MessageBoxIcon.Question);
+                                if (answer == DialogResult.Abort)
                                 {
                                     this.stage = Stage_update.Exit;
                                     prevFileValidate = false;
                                 }
-                                else if (resLogo == DialogResult.Retry)
+                                else if (answer == DialogResult.Retry)
                                 {
                                     this.stage = Stage_update.EraseState;
                                     cntStagesUpdate -= 3;
                                     prevFileValidate = true;
                                 }
-                                else if (resLogo == DialogResult.Ignore)
+                                else if (answer == DialogResult.Ignore)
                                 {
                                     this.stage = Stage_update.ReadRes;
                                     prevFileValidate = false;
@@ -2068,7 +2064,7 @@ namespace PC81
             {
                 keyUpdate = false;
                 usbSendCommand(CMD_REQ_KEY, 0, 0);
-                waitFoKeyUpdate();
+                waitForKeyUpdate();
             }
             else
             {
@@ -2076,7 +2072,7 @@ namespace PC81
             }
         }
 
-        public async void waitFoKeyUpdate()
+        public async void waitForKeyUpdate()
         {
             int timeout = 20;
             await Task.Run(() =>
