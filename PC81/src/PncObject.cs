@@ -29,9 +29,9 @@ namespace PC81
         //
         // Создание объекта PncObject на основе существующих байт
         //
-        public PncObject(byte[] filePnc, Main.SectionType LoadSections)
+        public PncObject(byte[] filePnc, Main.SectionType loadSection)
         {
-            int cnt = 1;                                                      // Переменная для отсчета сигнатур
+            int result = 1;                                                   // Итог разбора: -1 - ошибка
             bool isFirstId = true;                                            // Первая (требуемая) сигнатура?
             UInt32 SectionCmp = 0;                                            // Эталонное значение (представляет количество валидных намеренных сигнатур), которое сравнивается с количеством считанных валидных сигнатур,
                                                                               // для более сложной "проверки валидности" файла.
@@ -43,8 +43,8 @@ namespace PC81
             // The checksum covers the buffer but its trailing CRC, and is compared
             // with that trailing value. A mismatch sends the state machine to FAILURE before the
             // first byte is looked at. A file shorter than 4 bytes throws here.
-            UInt32 crcReaded = crcGen.ComputeChecksum(filePnc);
-            State = ((BitConverter.ToUInt32(filePnc, (filePnc.Length - 4)) == crcReaded) ? Main.State_ValidFile_t.SOF : Main.State_ValidFile_t.FAILURE);
+            UInt32 crcComputed = crcGen.ComputeChecksum(filePnc);
+            State = ((BitConverter.ToUInt32(filePnc, (filePnc.Length - 4)) == crcComputed) ? Main.State_ValidFile_t.SOF : Main.State_ValidFile_t.FAILURE);
             error = (State == Main.State_ValidFile_t.FAILURE) ? 255 : 0;
             // Символьный алгоритм "парсинга"
             for (int i = 0; i < filePnc.Length; i++)                
@@ -53,7 +53,7 @@ namespace PC81
                 {
                     // Прослеживается начало файла, первый байт = 126 (0x7E)/Маркер сигнатуры палитры
                     case Main.State_ValidFile_t.SOF:            
-                        State = ((filePnc[i] == 0x7E) ? Main.State_ValidFile_t.SECTION_CONTROL : Main.State_ValidFile_t.FAILURE);
+                        State = ((filePnc[i] == Main.SOF_PACKAGE_IDENTIFICATOR) ? Main.State_ValidFile_t.SECTION_CONTROL : Main.State_ValidFile_t.FAILURE);
                         error = (State == Main.State_ValidFile_t.FAILURE) ? 1 : 0;
 
                         break;
@@ -175,7 +175,7 @@ namespace PC81
                                     // Глобальный идентификатор устрйоства
                                     //
                                     case Main.SectionType.DeviceId:
-                                    if (id == LoadSections) validFile = true;
+                                    if (id == loadSection) validFile = true;
                                     SectionCmp++;
                                     sections.Add(id, data);                 //добавляем в карту сигнатуру с её id
                                     error = 0;
@@ -200,15 +200,15 @@ namespace PC81
                     case Main.State_ValidFile_t.FAILURE:
                         // Any failure clears every section already read, so a partly parsed file
                         // is never exposed.
-                        cnt = -1;
+                        result = -1;
                         break;
 
                     case Main.State_ValidFile_t.FINISH:
-                       cnt = 1;
+                       result = 1;
                         break;
                 }
              
-                if (cnt == -1)
+                if (result == -1)
                 {
                     sections.Clear();
                     validFile = false;
@@ -263,7 +263,7 @@ namespace PC81
             pncPalette = new Byte[6 + tempSection.signOutputSection.Length];
 
             num = 0;
-            pncPalette[num++] = 0x7E;               // DIRECTION LEN DATA CRC LEN
+            pncPalette[num++] = Main.SOF_PACKAGE_IDENTIFICATOR;   // DIRECTION LEN DATA CRC LEN
 
             pncPalette[num++] = 0x01;
             // Копируем секции в нашу сигнатуру      
@@ -287,7 +287,7 @@ namespace PC81
         /// </summary>
         public Byte[] packTheme(byte[] thm)
         {
-            Byte[] pncPalette = null;
+            Byte[] pncTheme = null;
             int num;
 
             // Буфер
@@ -303,7 +303,7 @@ namespace PC81
             Array.Copy(bytesLength, 0, tempSection.signOutputSection, 1, bytesLength.Length);
 
             // Внедряем тело сингатуры в буфер
-            Array.Copy(thm, 0, tempSection.signOutputSection, 5, thm.Length);  // plt to tempSection
+            Array.Copy(thm, 0, tempSection.signOutputSection, 5, thm.Length);  // thm to tempSection
 
             // Внедряем ID сигнатуры в буфер
             tempSection.signOutputSection[0] = Convert.ToByte(Main.SectionType.Themes);
@@ -315,24 +315,24 @@ namespace PC81
             //Внедряем crc буфера
             Array.Copy(tempSection.crc, 0, tempSection.signOutputSection, (tempSection.signOutputSection.Length - 4), tempSection.crc.Length);
 
-            pncPalette = new Byte[6 + tempSection.signOutputSection.Length];
+            pncTheme = new Byte[6 + tempSection.signOutputSection.Length];
 
             num = 0;
-            pncPalette[num++] = 0x7E;               // DIRECTION LEN DATA CRC LEN
+            pncTheme[num++] = Main.SOF_PACKAGE_IDENTIFICATOR;   // DIRECTION LEN DATA CRC LEN
 
-            pncPalette[num++] = 0x01;
+            pncTheme[num++] = 0x01;
             // Копируем секции в нашу сигнатуру      
-            Array.Copy(tempSection.signOutputSection, 0, pncPalette, num, tempSection.signOutputSection.Length);
+            Array.Copy(tempSection.signOutputSection, 0, pncTheme, num, tempSection.signOutputSection.Length);
             num += tempSection.signOutputSection.Length;
 
             // Подсчитываем контрольную сумму секций
             crc32 crc_32 = new crc32();
-            bytesLength = crc_32.ComputeChecksumBytes(pncPalette);
+            bytesLength = crc_32.ComputeChecksumBytes(pncTheme);
 
             // Внедряем crc секции
-            Array.Copy(bytesLength, 0, pncPalette, (pncPalette.Length - 4), bytesLength.Length);
+            Array.Copy(bytesLength, 0, pncTheme, (pncTheme.Length - 4), bytesLength.Length);
 
-            return pncPalette;
+            return pncTheme;
         }
 
         /// <summary>
@@ -391,14 +391,14 @@ namespace PC81
             Byte[] bytesThemes = sections[Main.SectionType.Themes];
             Dictionary<int, Themes> ThemesNew = new Dictionary<int, Themes>();
 
-            byte[] oneThemeRaw = new byte[64];
+            byte[] oneThemeRaw = new byte[Themes.SIZE_THM];
             Themes newThemes;
             int i = 0;
             for (int j = 0; j < 5; j++)
             {
-                Array.Copy(bytesThemes, i, oneThemeRaw, 0, 64);
+                Array.Copy(bytesThemes, i, oneThemeRaw, 0, Themes.SIZE_THM);
 
-                i += 64;
+                i += Themes.SIZE_THM;
 
                 newThemes = new Themes(oneThemeRaw);
                 newThemes.isActive = Convert.ToBoolean((bytesThemes[i++]) & 1);
