@@ -67,7 +67,7 @@ namespace PC81
             plt.interval = new Palette_interval_t[6];
             plt.reserve = new rgb_t[2];
             plt.name = new Byte[30];
-            switch ((int)numPlt)
+            switch (numPlt)
             {
                 case 0:
                     CreateClassic();
@@ -245,7 +245,7 @@ namespace PC81
         public byte[] export()
         {
             byte[] ret = new byte[SIZE_PLT];
-            byte[] nameOfPalette = new byte[30];
+            byte[] nameBytes = new byte[30];
             Int32 indnum = 0;
 
             for (int i = 0; i < plt.interval.Length; i++)              //Изменения цвета линии происходит глобально, в зависимости от амлитуды.
@@ -281,43 +281,41 @@ namespace PC81
             ret[indnum++] = plt.reserve[1].reserve;
 
 
-            // This check tests the field. The local array of the same name shadows it everywhere
-            // else in this method.
             if (this.nameOfPalette != null)
             {
                 Byte[] stringBytes = Encoding.UTF8.GetBytes(this.nameOfPalette);
 
                 // A name of up to 29 UTF-8 bytes fits together with its terminating zero.
-                if (stringBytes.Length <= nameOfPalette.Length - 1)
+                if (stringBytes.Length <= nameBytes.Length - 1)
                 {
-                    Array.Copy(stringBytes, 0, nameOfPalette, 0, stringBytes.Length);
-                    nameOfPalette[stringBytes.Length] = 0;
+                    Array.Copy(stringBytes, 0, nameBytes, 0, stringBytes.Length);
+                    nameBytes[stringBytes.Length] = 0;
                 }
                 else
                 {
                     // A longer name is cut to at most 28 bytes, then "." and a final zero are
                     // added. The cut steps back to the start of a UTF-8 character.
                     Byte[] dotBytes = Encoding.UTF8.GetBytes(".");
-                    int cut = nameOfPalette.Length - 1 - dotBytes.Length;
+                    int cut = nameBytes.Length - 1 - dotBytes.Length;
                     while ((stringBytes[cut] & 0xC0) == 0x80)
                     {
                         cut--;
                     }
 
-                    Array.Copy(stringBytes, 0, nameOfPalette, 0, cut);
-                    Array.Copy(dotBytes, 0, nameOfPalette, cut, dotBytes.Length);
-                    nameOfPalette[nameOfPalette.Length - 1] = 0;
+                    Array.Copy(stringBytes, 0, nameBytes, 0, cut);
+                    Array.Copy(dotBytes, 0, nameBytes, cut, dotBytes.Length);
+                    nameBytes[nameBytes.Length - 1] = 0;
                 }
             }
             else
             {
-                for (int i = 0; i < nameOfPalette.Length; i++)
+                for (int i = 0; i < nameBytes.Length; i++)
                 {
-                    nameOfPalette[i] = 0;
+                    nameBytes[i] = 0;
                 }
             }
 
-            Array.Copy(nameOfPalette, 0, ret, indnum, nameOfPalette.Length);
+            Array.Copy(nameBytes, 0, ret, indnum, nameBytes.Length);
 
             return ret;
         }

@@ -11,7 +11,7 @@ namespace driver_installer
             Console.WriteLine("Install driver...\r\n");
 
             // The setup file is located by swapping the executable name for the .inf name, so it
-            // must sit beside the renamed-free executable.
+            // must sit beside the executable, and the executable must keep its name.
             string path = System.Reflection.Assembly.GetEntryAssembly().Location;
             path = path.Replace("driver_installer.exe", "mchpcdc.inf");
 
